@@ -46,7 +46,7 @@ public class ServerVm : Vm
 /// <summary>Персонаж в списке с выделением.</summary>
 public class CharVm : Vm
 {
-    public Core.Character C { get; set; } = null!;
+    public Core.ServerCharacter C { get; set; } = null!;
     private bool _sel;
     /// <summary>
     /// Bindings read only SelectedBrush, so only that name is raised.
