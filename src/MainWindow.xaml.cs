@@ -19,7 +19,6 @@ public partial class MainWindow : Window
         InitializeComponent();
         // The "В окне" check box binds to the settings object itself.
         DataContext = _settings;
-        Paths.GameDir = _settings.gameDir;
         VersionText.Text = "v" + ModInstaller.BundledVersion;
         ServerList.ItemsSource = _servers;
         ChangelogList.ItemsSource = Changelog.Parse(Changelog.Bundled);
