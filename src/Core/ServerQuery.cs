@@ -149,16 +149,22 @@ public static class ServerQuery
         string? charId = null, int timeoutMs = 30000)
     {
         if (!TryParse(address, out var host, out var port)) return (null, "неверный адрес");
-        var req = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { nick, accountHash, charId }));
-        var (type, body) = await RequestAsync(host, port, LauncherSave, timeoutMs, req);
-        if (type == LauncherSave) return (body, null);
-        if (type == Reject)
+        try
         {
-            string r = null;
-            try { r = JsonNode.Parse(Encoding.UTF8.GetString(body))?["reason"]?.GetValue<string>(); } catch { }
-            return (null, r ?? "сервер отказал");
+            var req = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { nick, accountHash, charId }));
+            var (type, body) = await RequestAsync(host, port, LauncherSave, timeoutMs, req);
+            if (type == LauncherSave) return (body, null);
+            if (type == Reject)
+            {
+                string r = null;
+                try { r = JsonNode.Parse(Encoding.UTF8.GetString(body))?["reason"]?.GetValue<string>(); } catch { }
+                return (null, r ?? "сервер отказал");
+            }
+            return (null, "старая версия сервера");
         }
-        return (null, "старая версия сервера");
+        catch (TimeoutException) { return (null, "сервер не ответил"); }
+        catch (EndOfStreamException) { return (null, "старая версия сервера"); }
+        catch (Exception ex) { return (null, ex.Message); }
     }
 
     /// <summary>Вход, регистрация и подтверждения — через сервер, не через файлы.</summary>

@@ -105,5 +105,14 @@ public class ServerTests
         Assert.Contains("Anna Smith", text.ReadToEnd());
 
         Assert.Equal((null, "у персонажа нет сейва на сервере"), await ServerQuery.DownloadSaveAsync(Stand.Address, "Anna", AnnaHash, "c-anna-2"));
+
+        // сервер выключен: ошибка приходит в ответе, а не исключением
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        var down = await ServerQuery.DownloadSaveAsync("127.0.0.1:" + port, "Anna", AnnaHash, "c-anna-1");
+        Assert.Null(down.zip);
+        Assert.NotEmpty(down.error);
     }
 }
