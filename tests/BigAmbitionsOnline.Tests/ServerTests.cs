@@ -20,6 +20,16 @@ internal static class Stand
         s.Start(0);
         return s;
     }
+
+    /// <summary>Адрес порта, который только что освободили: там никто не слушает.</summary>
+    internal static string ClosedAddress()
+    {
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        return "127.0.0.1:" + port;
+    }
 }
 
 public class ServerTests
@@ -34,11 +44,7 @@ public class ServerTests
         Assert.True(ping >= 0);
         Assert.Equal((Stand.Session, 2, 8), (info.sessionName, info.players, info.maxPlayers));
 
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
-        Assert.Equal((null, -1, "сервер выключен"), await ServerQuery.InfoAsync("127.0.0.1:" + port));
+        Assert.Equal((null, -1, "сервер выключен"), await ServerQuery.InfoAsync(Stand.ClosedAddress()));
         Assert.Equal("неверный адрес", (await ServerQuery.InfoAsync("127.0.0.1:0")).error);
     }
 
@@ -107,11 +113,7 @@ public class ServerTests
         Assert.Equal((null, "у персонажа нет сейва на сервере"), await ServerQuery.DownloadSaveAsync(Stand.Address, "Anna", AnnaHash, "c-anna-2"));
 
         // сервер выключен: ошибка приходит в ответе, а не исключением
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
-        var down = await ServerQuery.DownloadSaveAsync("127.0.0.1:" + port, "Anna", AnnaHash, "c-anna-1");
+        var down = await ServerQuery.DownloadSaveAsync(Stand.ClosedAddress(), "Anna", AnnaHash, "c-anna-1");
         Assert.Null(down.zip);
         Assert.NotEmpty(down.error);
     }
