@@ -79,7 +79,7 @@ public partial class App : Application
         // keeps the app alive until Shutdown below.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         // Info may be null when the query fails. The session name then falls back to the address.
-        var info = (await ServerQuery.InfoAsync(address, 4000)).Item1;
+        var info = (await ServerQuery.InfoAsync(address, 4000)).info;
         var (chars, err) = await ServerQuery.CharactersAsync(address, nick, ServerQuery.AccountHash(nick, key), 10000);
         if (chars == null) { MessageBox.Show("Ошибка: " + err); Shutdown(); return; }
         var w = new CharacterSelectWindow(info?.sessionName ?? address, chars, info?.newCharDifficulty) { WindowStartupLocation = WindowStartupLocation.CenterScreen };
