@@ -192,13 +192,12 @@ public static class ServerQuery
         return Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("BAOnline-pass:" + password)));
     }
 
-    // Ключ аккаунта: ник + пароль.
-    public static string AccountHash(string nick, string password)
+    // Хэш аккаунта: ник + ключ, выданный сервером при входе.
+    public static string AccountHash(string nick, string key)
     {
-        if (string.IsNullOrEmpty(password)) return "";
-        using var sh = SHA256.Create();
-        return Convert.ToBase64String(sh.ComputeHash(
-            Encoding.UTF8.GetBytes("BAOnline-account:" + (nick ?? "").Trim().ToLowerInvariant() + ":" + password)));
+        if (string.IsNullOrEmpty(key)) return "";
+        return Convert.ToBase64String(SHA256.HashData(
+            Encoding.UTF8.GetBytes("BAOnline-account:" + (nick ?? "").Trim().ToLowerInvariant() + ":" + key)));
     }
 
     private static async Task<(byte type, byte[] body)> RequestAsync(string host, int port, byte type, int timeoutMs, byte[] payload = null)
